@@ -50,6 +50,7 @@ namespace ExcelCompare
 			#endregion
 
 			init();
+			m_Comparer.EvaluationVersion = license.QLMLicense.IsEvaluation();
 
       parseArgs(args);
       
@@ -90,6 +91,7 @@ namespace ExcelCompare
         {
           profile.Folder1 = source1;
           profile.Folder2 = source2;
+          profile.CompareFolders = true;
           // Folder comparisons from the command line always include subfolders.
           profile.IncludeSubFolders = true;
         }
@@ -153,6 +155,7 @@ namespace ExcelCompare
       viewReport = false;
 			keyNeeded = false;
 			m_Comparer = new CompareXL();
+			m_Comparer.ChangeHandler = onChange;
     }
 
     #endregion

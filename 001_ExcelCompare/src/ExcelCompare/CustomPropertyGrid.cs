@@ -9,6 +9,14 @@ using System.Windows.Forms.Design;
 namespace ExcelCompare
 {
     /// <summary>
+    /// An object shown in CustomePropertyGrid names the categories that the grid may show.
+    /// </summary>
+    public interface ICustomPropertyGrid
+    {
+        string CategoriesToEdit { get; }
+    }
+
+    /// <summary>
     /// Property grid whose tabs are always CustomPropertyTab, so the properties it shows are
     /// limited by CategoriesToEdit.
     /// </summary>

@@ -202,4 +202,48 @@ namespace ExcelCompare
             return base.ConvertTo(context, culture, value, destinationType);
         }
     }
+
+    /// <summary>
+    /// Edits a profile's filters in a modal dialog that holds a property grid on a copy of them.
+    /// OK hands the copy back to the profile; Cancel leaves the filters as they were.
+    /// </summary>
+    public class ProfileFiltersUITypeEditor : UITypeEditor
+    {
+        public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
+        {
+            return UITypeEditorEditStyle.Modal;
+        }
+
+        public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
+        {
+            ProfileFilters filters = value as ProfileFilters;
+            IWindowsFormsEditorService service = (provider == null) ? null : (IWindowsFormsEditorService)provider.GetService(typeof(IWindowsFormsEditorService));
+            if (filters == null || service == null)
+                return value;
+            ProfileFilters copy = (ProfileFilters)filters.Clone();
+            using (Form form = new Form())
+            {
+                PropertyGrid grid = new PropertyGrid();
+                grid.Dock = DockStyle.Fill;
+                grid.SelectedObject = copy;
+                Button ok = new Button();
+                ok.Text = "OK";
+                ok.DialogResult = DialogResult.OK;
+                ok.Dock = DockStyle.Bottom;
+                Button cancel = new Button();
+                cancel.Text = "Cancel";
+                cancel.DialogResult = DialogResult.Cancel;
+                cancel.Dock = DockStyle.Bottom;
+                form.Text = "Profile filters";
+                form.Controls.Add(grid);
+                form.Controls.Add(ok);
+                form.Controls.Add(cancel);
+                form.AcceptButton = ok;
+                form.CancelButton = cancel;
+                if (service.ShowDialog(form) == DialogResult.OK)
+                    return copy;
+            }
+            return value;
+        }
+    }
 }
