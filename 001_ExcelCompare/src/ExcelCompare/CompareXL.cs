@@ -176,6 +176,7 @@ namespace ExcelCompare
                 string  key = getRowColKey(nRow, nCol);
                 if (include)
                 {
+                    include = false;
                     if (m_IncludeAllRow.Count > 0)
                     {
                         include = (m_IncludeAllRow.ContainsKey(nRowStr) && m_IncludeAllRow[nRowStr]);
@@ -1305,7 +1306,8 @@ namespace ExcelCompare
             oReportRange = oReportSheet.Range[m_StartCompareSheetRow, 0, m_StartCompareSheetRow, 0];
             m_WS.address = "'" + oReportSheet.Name + "'!" +
                            oReportRange.GetAddress(false, false, ReferenceStyle.A1, false, null);
-            m_WS.setAddresses(oWS1, oWS2);
+            if (oWS1 != null && oWS2 != null)
+                m_WS.setAddresses(oWS1, oWS2);
             m_SheetStarted = true;
         }
         /// <summary>
@@ -1325,7 +1327,9 @@ namespace ExcelCompare
                 int         nFile2NumCols = oWS2.UsedRange.ColumnCount;
                 m_NumSheetDifferences = 0;
                 m_StopWSComparison = false;
-                m_SheetStarted = false;
+                // compareFiles has already written the heading unless only sheets with
+                // differences are shown.
+                m_SheetStarted = !m_Profile.ShowOnlyWSWithDifferences;
 
                 // Filters are rebuilt for every sheet, because named ranges and sheet!range
                 // filters depend on which sheet is being compared. When no region filter exists,
