@@ -151,30 +151,35 @@ namespace SpreadsheetGear
         /// </summary>
         internal ICellStyle Style(ICellStyle from, string change, Action<ICellStyle> apply)
         {
-            string key = from.Index + "|" + change;
-            ICellStyle style;
-            if (!m_Styles.TryGetValue(key, out style))
+            return Cached(m_Styles, from.Index + "|" + change, () =>
             {
-                style = Book.CreateCellStyle();
+                ICellStyle style = Book.CreateCellStyle();
                 style.CloneStyleFrom(from);
                 apply(style);
-                m_Styles.Add(key, style);
-            }
-            return style;
+                return style;
+            });
         }
 
         internal NPOI.SS.UserModel.IFont Font(NPOI.SS.UserModel.IFont from, string change, Action<NPOI.SS.UserModel.IFont> apply)
         {
-            string key = from.Index + "|" + change;
-            NPOI.SS.UserModel.IFont font;
-            if (!m_Fonts.TryGetValue(key, out font))
+            return Cached(m_Fonts, from.Index + "|" + change, () =>
             {
-                font = Book.CreateFont();
+                NPOI.SS.UserModel.IFont font = Book.CreateFont();
                 font.CloneStyleFrom(from);
                 apply(font);
-                m_Fonts.Add(key, font);
+                return font;
+            });
+        }
+
+        private static T Cached<T>(Dictionary<string, T> cache, string key, Func<T> make)
+        {
+            T value;
+            if (!cache.TryGetValue(key, out value))
+            {
+                value = make();
+                cache.Add(key, value);
             }
-            return font;
+            return value;
         }
 
         /// <summary>
@@ -330,7 +335,7 @@ namespace SpreadsheetGear
             }
             set
             {
-                ICell cell = ((Range)this[0, 0]).GetCells().First();
+                ICell cell = GetCells().First();
                 if (value == null)
                     cell.SetBlank();
                 else if (value is string)
@@ -364,7 +369,7 @@ namespace SpreadsheetGear
         }
 
         /// <summary>
-        /// Every cell of the range, made where it is missing.
+        /// Every cell of the range, made where it is missing, the top-left one first.
         /// </summary>
         private IEnumerable<ICell> GetCells()
         {
@@ -478,12 +483,7 @@ namespace SpreadsheetGear
 
         public string NumberFormat
         {
-            get
-            {
-                foreach (ICell cell in GetCells())
-                    return cell.CellStyle.GetDataFormatString();
-                return null;
-            }
+            get { return GetCells().First().CellStyle.GetDataFormatString(); }
             set
             {
                 short format = m_Sheet.Owner.Book.CreateDataFormat().GetFormat(value);
