@@ -216,11 +216,8 @@ namespace ExcelCompare
 
         public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
-            ProfileFilters filters = value as ProfileFilters;
-            IWindowsFormsEditorService service = (provider == null) ? null : (IWindowsFormsEditorService)provider.GetService(typeof(IWindowsFormsEditorService));
-            if (filters == null || service == null)
-                return value;
-            ProfileFilters copy = (ProfileFilters)filters.Clone();
+            IWindowsFormsEditorService service = (IWindowsFormsEditorService)provider.GetService(typeof(IWindowsFormsEditorService));
+            ProfileFilters copy = (ProfileFilters)((ProfileFilters)value).Clone();
             using (Form form = new Form())
             {
                 PropertyGrid grid = new PropertyGrid();
