@@ -1,7 +1,9 @@
 using System;
 using System.ComponentModel;
+using System.Drawing.Design;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Windows.Forms.Design;
 using Xunit;
 
 namespace ExcelCompare.Tests
@@ -81,6 +83,51 @@ namespace ExcelCompare.Tests
             filters.ExcludeWB = "b";
             filters.UseRegularExPressions = true;
             Assert.Equal("2 filters set", converter.ConvertToString(filters));
+        }
+
+        /// <summary>
+        /// Answers the editor as the grid would, with the user's edit and the button pressed.
+        /// </summary>
+        private class EditorService : IServiceProvider, IWindowsFormsEditorService
+        {
+            public DialogResult Result;
+
+            public object GetService(Type serviceType)
+            {
+                return this;
+            }
+
+            public DialogResult ShowDialog(Form dialog)
+            {
+                PropertyGrid grid = (PropertyGrid)dialog.Controls[0];
+                ((ProfileFilters)grid.SelectedObject).IncludeWB = "edited";
+                return Result;
+            }
+
+            public void CloseDropDown()
+            {
+            }
+
+            public void DropDownControl(Control control)
+            {
+            }
+        }
+
+        [Fact]
+        public void TheFiltersEditorHandsBackAnEditedCopyOnlyOnOK()
+        {
+            Profile profile = new Profile("P");
+            UITypeEditor editor = (UITypeEditor)TypeDescriptor.GetProperties(profile)["ProfileFilter"].GetEditor(typeof(UITypeEditor));
+            EditorService service = new EditorService();
+
+            Assert.Equal(UITypeEditorEditStyle.Modal, editor.GetEditStyle());
+            service.Result = DialogResult.Cancel;
+            Assert.Same(profile.ProfileFilter, editor.EditValue(service, profile.ProfileFilter));
+            Assert.Equal(String.Empty, profile.ProfileFilter.IncludeWB);
+            service.Result = DialogResult.OK;
+            ProfileFilters edited = (ProfileFilters)editor.EditValue(service, profile.ProfileFilter);
+            Assert.Equal("edited", edited.IncludeWB);
+            Assert.Equal(String.Empty, profile.ProfileFilter.IncludeWB);
         }
     }
 }
