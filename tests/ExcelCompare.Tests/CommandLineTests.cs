@@ -122,22 +122,12 @@ namespace ExcelCompare.Tests
             Profile profile = CommandLine.Field<ProfileList>("m_Profiles").NewProfile("Broken");
             profile.Spreadsheet1 = a;
             profile.Spreadsheet2 = Path.Combine(m_Folder, "gone.xls");
-            StringWriter output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                CommandLine.Call("runProfile", profile);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            string output = CommandLine.Capture(() => CommandLine.Call("runProfile", profile));
 
             CompareXL comparer = CommandLine.Field<CompareXL>("m_Comparer");
             Assert.Contains("Spreadsheet '" + profile.Spreadsheet2 + "' does not exist", comparer.Errors.ToString());
             Assert.Equal(DateTime.MinValue, profile.LastRun);
-            Assert.Contains("The report file no longer exists.", output.ToString());
+            Assert.Contains("The report file no longer exists.", output);
             Assert.Equal(new[] { a }, Directory.GetFiles(m_Folder, "*.xls"));
         }
 

@@ -128,10 +128,7 @@ namespace ExcelCompare.Tests
         /// </summary>
         public static string Run(params string[] args)
         {
-            StringWriter output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
+            return Capture(() =>
             {
                 Call("init");
                 Call("parseArgs", new object[] { args });
@@ -158,6 +155,20 @@ namespace ExcelCompare.Tests
                     }
                     Call("runProfile", profile);
                 }
+            });
+        }
+
+        /// <summary>
+        /// What the action printed to the console.
+        /// </summary>
+        public static string Capture(Action action)
+        {
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                action();
             }
             finally
             {
