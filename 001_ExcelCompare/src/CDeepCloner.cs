@@ -20,9 +20,9 @@ public abstract class CDeepCloner : ICloneable
         // override value's properties
         foreach (PropertyInfo pi in retval.GetType().GetProperties())
         {
-            // pi.GetType() is the PropertyInfo's own type, not the property's type, so this test
-            // does not depend on the property value.
-            if(null != pi.GetType().GetInterface("ICloneable"))
+            // A cloneable value, such as an array, clones itself; a null value takes the branch
+            // below and stays null.
+            if(pi.GetValue(vObj, null) is ICloneable)
             {
                 ICloneable cloneable = (ICloneable)pi.GetValue(vObj, null);
                 pi.SetValue(retval, cloneable.Clone(), null);
@@ -37,7 +37,7 @@ public abstract class CDeepCloner : ICloneable
         // copied only through their properties.
         foreach (FieldInfo fi in retval.GetType().GetFields())
         {
-            if (null != fi.GetType().GetInterface("ICloneable"))
+            if (fi.GetValue(vObj) is ICloneable)
             {
                 ICloneable cloneable = (ICloneable)fi.GetValue(vObj);
                 fi.SetValue(retval, cloneable.Clone());

@@ -125,6 +125,25 @@ namespace ExcelCompare.Tests
             Assert.Null(m_Profiles.ImportProfile(Path.Combine(m_Folder, "none.xml")));
         }
 
+        public class ArrayHolder : CDeepCloner
+        {
+            public int[] Numbers = { 1, 2 };
+            public string[] Names { get; set; }
+        }
+
+        [Fact]
+        public void CopiesCloneArraysHeldInPropertiesAndFields()
+        {
+            ArrayHolder holder = new ArrayHolder();
+            holder.Names = new[] { "a" };
+
+            ArrayHolder copy = (ArrayHolder)holder.Clone();
+
+            Assert.Equal(holder.Names, copy.Names);
+            Assert.NotSame(holder.Numbers, copy.Numbers);
+            Assert.Equal(holder.Numbers, copy.Numbers);
+        }
+
         [Fact]
         public void SaveAndLoadKeepTheFilters()
         {
