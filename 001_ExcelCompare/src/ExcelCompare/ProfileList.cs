@@ -50,15 +50,16 @@ namespace ExcelCompare
         {
             if (File.Exists(fileName))
             {
-                Stream reader = File.OpenRead(fileName);
-                Type[] types = new Type[2];
-                types[0] = typeof(Profile);
-                types[1] = typeof(ProfileFilters);
-                XmlSerializer ser = new XmlSerializer(typeof(List<Profile>), types);
-                // Replaces the whole list; the extra types let the serializer handle Profile and
-                // ProfileFilters.
-                m_Profiles = (List<Profile>)ser.Deserialize(reader);
-                reader.Close();
+                using (Stream reader = File.OpenRead(fileName))
+                {
+                    Type[] types = new Type[2];
+                    types[0] = typeof(Profile);
+                    types[1] = typeof(ProfileFilters);
+                    XmlSerializer ser = new XmlSerializer(typeof(List<Profile>), types);
+                    // Replaces the whole list; the extra types let the serializer handle Profile and
+                    // ProfileFilters.
+                    m_Profiles = (List<Profile>)ser.Deserialize(reader);
+                }
             }
             if (m_Profiles == null)
             {
@@ -86,14 +87,15 @@ namespace ExcelCompare
             // Load has run.
             if (fileName.Length == 0)
                 return;
-            Stream writer = File.Create(fileName);
-            Type[] types = new Type[2];
-            types[0] = typeof(Profile);
-            types[1] = typeof(ProfileFilters);
+            using (Stream writer = File.Create(fileName))
+            {
+                Type[] types = new Type[2];
+                types[0] = typeof(Profile);
+                types[1] = typeof(ProfileFilters);
 
-            XmlSerializer ser = new XmlSerializer(typeof(List<Profile>), types);
-            ser.Serialize(writer, m_Profiles);
-            writer.Close();
+                XmlSerializer ser = new XmlSerializer(typeof(List<Profile>), types);
+                ser.Serialize(writer, m_Profiles);
+            }
         }
         private void MakeTable()
         {
@@ -354,12 +356,13 @@ namespace ExcelCompare
                 dummy = m_Profiles[i];
                 try
                 {
-                    Stream writer = File.Create(fileName);
-                    // Exports a single Profile, not the list, which is the format ImportProfile
-                    // reads.
-                    XmlSerializer ser = new XmlSerializer(typeof(Profile));
-                    ser.Serialize(writer, dummy);
-                    writer.Close();
+                    using (Stream writer = File.Create(fileName))
+                    {
+                        // Exports a single Profile, not the list, which is the format ImportProfile
+                        // reads.
+                        XmlSerializer ser = new XmlSerializer(typeof(Profile));
+                        ser.Serialize(writer, dummy);
+                    }
                     wasFound = true;
                 }
                 catch
