@@ -63,6 +63,7 @@ namespace ExcelCompare
 
     public class CustomPropertyTab : PropertyTab
     {
+        private Bitmap m_Bitmap = new Bitmap(16, 16);
         // Methods
         public CustomPropertyTab()
         {
@@ -110,8 +111,8 @@ namespace ExcelCompare
         }
         public override Bitmap Bitmap
         {
-            // A blank 16x16 image, since the tab needs one.
-            get { return new Bitmap(16, 16); }
+            // A blank 16x16 image, since the tab needs one, made once for the tab.
+            get { return m_Bitmap; }
         }
     }
 }
