@@ -120,6 +120,11 @@ namespace ExcelCompare.Tests
             profile.ProfileFilter.IncludeRegions = "";
             profile.ProfileFilter.ExcludeRegions = "Both,=*!1:2";
             Assert.Equal("Summary: 2 differences found", Summary(Compare(profile, false)));
+
+            profile.ProfileFilter.ExcludeRegions = "=A1:C2";
+            CompareXL comparer = Compare(profile, false);
+            Assert.True(comparer.IsValid, comparer.Errors.ToString());
+            Assert.Equal(8, comparer.NumOverallDifferences);
         }
 
         [Fact]

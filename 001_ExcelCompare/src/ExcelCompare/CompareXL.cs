@@ -121,8 +121,8 @@ namespace ExcelCompare
             }
 
             /// <summary>
-            /// A filter whose range text cannot be evaluated on this sheet is skipped with no
-            /// error.
+            /// A filter whose range text cannot be evaluated on this sheet, or that names no sheet,
+            /// is skipped with no error.
             /// </summary>
             private void SetRanges(FilterRange[] filter_IncludeRange, FilterRange[] filter_ExcludeRange)
             {
@@ -130,7 +130,7 @@ namespace ExcelCompare
                 {
                     foreach (FilterRange filter in filter_IncludeRange)
                     {
-                        if (filter.SheetReg.IsMatch(m_oWS.Name))
+                        if (filter.SheetReg != null && filter.SheetReg.IsMatch(m_oWS.Name))
                         {
                             try
                             {
@@ -147,7 +147,7 @@ namespace ExcelCompare
                 {
                     foreach (FilterRange filter in filter_ExcludeRange)
                     {
-                        if (filter.SheetReg.IsMatch(m_oWS.Name))
+                        if (filter.SheetReg != null && filter.SheetReg.IsMatch(m_oWS.Name))
                         {
                             try
                             {
