@@ -37,7 +37,7 @@ namespace SpreadsheetGear
             string fullName = Path.GetFullPath(fileName);
             using (FileStream stream = File.OpenRead(fullName))
             {
-                return Keep(new Workbook(WorkbookFactory.Create(stream), fullName));
+                return Keep(new Workbook(this, WorkbookFactory.Create(stream), fullName));
             }
         }
 
@@ -45,7 +45,7 @@ namespace SpreadsheetGear
         {
             HSSFWorkbook book = new HSSFWorkbook();
             book.CreateSheet("Sheet1");
-            return Keep(new Workbook(book, "Book" + (m_Workbooks.Count + 1)));
+            return Keep(new Workbook(this, book, "Book" + (m_Workbooks.Count + 1)));
         }
 
         public void Close()
@@ -60,18 +60,25 @@ namespace SpreadsheetGear
             m_Workbooks.Add(workbook);
             return workbook;
         }
+
+        internal void Forget(Workbook workbook)
+        {
+            m_Workbooks.Remove(workbook);
+        }
     }
 
     internal class Workbook : IWorkbook, ISheets, IWorksheets
     {
         internal readonly NPOI.SS.UserModel.IWorkbook Book;
+        private readonly WorkbookSet m_Set;
         private string m_FullName;
         private readonly Dictionary<string, ICellStyle> m_Styles = new Dictionary<string, ICellStyle>();
         private readonly Dictionary<string, NPOI.SS.UserModel.IFont> m_Fonts = new Dictionary<string, NPOI.SS.UserModel.IFont>();
         private short m_NextPaletteIndex = 0x3F;
 
-        internal Workbook(NPOI.SS.UserModel.IWorkbook book, string fullName)
+        internal Workbook(WorkbookSet set, NPOI.SS.UserModel.IWorkbook book, string fullName)
         {
+            m_Set = set;
             Book = book;
             m_FullName = fullName;
         }
@@ -107,6 +114,12 @@ namespace SpreadsheetGear
                 Book.Write(stream, false);
             }
             m_FullName = Path.GetFullPath(fileName);
+        }
+
+        public void Close()
+        {
+            Book.Close();
+            m_Set.Forget(this);
         }
 
         public int Count

@@ -29,6 +29,8 @@ namespace SpreadsheetGear
         IEnumerable<IName> Names { get; }
         string FullName { get; }
         void SaveAs(string fileName, FileFormat fileFormat);
+        /// <summary>Closes this workbook alone and takes it out of its set.</summary>
+        void Close();
     }
 
     public interface ISheets

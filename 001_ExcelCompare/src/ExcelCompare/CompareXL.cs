@@ -1081,7 +1081,7 @@ namespace ExcelCompare
         /// sheets in the order of workbook 1. The second pass takes only the sheets not yet done,
         /// so sheets that exist only in workbook 2 are still reported and no sheet is compared
         /// twice. Any exception is logged with both file names, and the run goes on to the next
-        /// pair.
+        /// pair. The pair is closed when it is done.
         /// </summary>
         private void compareFiles(string file1, string file2)
         {
@@ -1237,6 +1237,13 @@ namespace ExcelCompare
             {
                 m_Errors.AppendLine(String.Format("Error comparing files: {0}, {1}", file1, file2));
                 m_Errors.AppendLine(e.Message);
+            }
+            finally
+            {
+                if (oWB1 != null)
+                    oWB1.Close();
+                if (oWB2 != null)
+                    oWB2.Close();
             }
         }
         /// <summary>
