@@ -925,14 +925,14 @@ namespace ExcelCompare
             }
 
             // The "*.xls" pattern is used for the file search. Each file is keyed by its name plus
-            // ".xls", so a file from one tree pairs with the file of the same key in the other
-            // tree.
+            // its own extension in lower case, so a file from one tree pairs with the file of the
+            // same name and format in the other tree.
             foreach (string file in Directory.GetFiles(folder1, "*.xls"))
             {
                 string          name = Path.GetFileNameWithoutExtension(file);
                 if (isMatch(name, reg_IncludeWB, reg_ExcludeWB))
                 {
-                    xlFilesDir1.Add(name + ".xls", file);
+                    xlFilesDir1.Add(name + Path.GetExtension(file).ToLower(), file);
                 }
             }
             foreach (string file in Directory.GetFiles(folder2, "*.xls"))
@@ -940,7 +940,7 @@ namespace ExcelCompare
                 string          name = Path.GetFileNameWithoutExtension(file);
                 if (isMatch(name, reg_IncludeWB, reg_ExcludeWB))
                 {
-                    xlFilesDir2.Add(name + ".xls", file);
+                    xlFilesDir2.Add(name + Path.GetExtension(file).ToLower(), file);
                 }
             }
             foreach (string file in xlFilesDir1.Keys)
@@ -1007,7 +1007,7 @@ namespace ExcelCompare
                 string          name = Path.GetFileNameWithoutExtension(file);
                 if (isMatch(name, reg_IncludeWB, reg_ExcludeWB))
                 {
-                    xlFilesDir1.Add(name + ".xls", file);
+                    xlFilesDir1.Add(name + Path.GetExtension(file).ToLower(), file);
                 }
             }
             foreach (string file in Directory.GetFiles(folder2, "*.xls"))
@@ -1015,7 +1015,7 @@ namespace ExcelCompare
                 string          name = Path.GetFileNameWithoutExtension(file);
                 if (isMatch(name, reg_IncludeWB, reg_ExcludeWB))
                 {
-                    xlFilesDir2.Add(name + ".xls", file);
+                    xlFilesDir2.Add(name + Path.GetExtension(file).ToLower(), file);
                 }
             }
             foreach (string file in xlFilesDir1.Keys)
