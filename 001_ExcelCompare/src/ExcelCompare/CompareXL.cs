@@ -550,79 +550,85 @@ namespace ExcelCompare
         {
             m_Profile = profile;
             Reset();
-            initialise();
-            bool                                filesExist = true;
-            if (m_Profile.CompareFolders)
+            try
             {
-                if (!Directory.Exists(m_Profile.Folder1))
+                initialise();
+                bool                                filesExist = true;
+                if (m_Profile.CompareFolders)
                 {
-                    filesExist = false;
-                    m_Errors.AppendLine("Folder '" + m_Profile.Folder1 + "' does not exist");
+                    if (!Directory.Exists(m_Profile.Folder1))
+                    {
+                        filesExist = false;
+                        m_Errors.AppendLine("Folder '" + m_Profile.Folder1 + "' does not exist");
+                    }
+                    if (!Directory.Exists(m_Profile.Folder2))
+                    {
+                        filesExist = false;
+                        m_Errors.AppendLine("Folder '" + m_Profile.Folder2 + "' does not exist");
+                    }
+                    if (filesExist)
+                    {
+                        m_CompareFiles = new List<CompareFileInfo>();
+                        changed("startfolderscan", "", true);
+                        buildFolders(m_Profile.Folder1, m_Profile.Folder2);
+                        changed("endfolderscan", "", true);
+                        // Progress is reported in steps of 5. numFiles/20 is integer division done
+                        // before Round, so 45 files give 2 and progress rises by 5 every second file.
+                        // Below 20 files each file advances progress by ceil(100/n), for example 7
+                        // files give 15 per file, and the reported value is capped at "100".
+                        int         numFiles = m_CompareFiles.Count;
+                        int         numUpdates = (int)System.Math.Round((decimal)(numFiles/20));
+                        int         nCurrent = 0;
+                        int         progressChange = 5;
+                        if (numUpdates == 0)
+                        {
+                            numUpdates = 1;
+                            progressChange = (numFiles == 0) ? 100 : (int)System.Math.Ceiling(new decimal(100)/numFiles);
+                        }
+                        int         progress = 0;
+                        foreach (CompareFileInfo cfi in m_CompareFiles)
+                        {
+                            // Checked before each file so that StopComparison, set from outside or by
+                            // a difference limit, ends the run. The files already compared still go
+                            // into the report.
+                            if (m_StopComparison)
+                            {
+                                break;
+                            }
+                            nCurrent++;
+                            if ((nCurrent % numUpdates) == 0)
+                            {
+                                progress += progressChange;
+                                changed("progress", (progress > 100) ? "100" : progress.ToString(), true);
+                            }
+                            compareFiles(cfi.File1, cfi.File2);
+                        }
+                    }
                 }
-                if (!Directory.Exists(m_Profile.Folder2))
+                else
                 {
-                    filesExist = false;
-                    m_Errors.AppendLine("Folder '" + m_Profile.Folder2 + "' does not exist");
+                    if (!File.Exists(m_Profile.Spreadsheet1))
+                    {
+                        filesExist = false;
+                        m_Errors.AppendLine("Spreadsheet '" + m_Profile.Spreadsheet1 + "' does not exist");
+                    }
+                    if (!File.Exists(m_Profile.Spreadsheet2))
+                    {
+                        filesExist = false;
+                        m_Errors.AppendLine("Spreadsheet '" + m_Profile.Spreadsheet2 + "' does not exist");
+                    }
+                    if (filesExist)
+                        compareFiles(m_Profile.Spreadsheet1, m_Profile.Spreadsheet2);
                 }
                 if (filesExist)
                 {
-                    m_CompareFiles = new List<CompareFileInfo>();
-                    changed("startfolderscan", "", true);
-                    buildFolders(m_Profile.Folder1, m_Profile.Folder2);
-                    changed("endfolderscan", "", true);
-                    // Progress is reported in steps of 5. numFiles/20 is integer division done
-                    // before Round, so 45 files give 2 and progress rises by 5 every second file.
-                    // Below 20 files each file advances progress by ceil(100/n), for example 7
-                    // files give 15 per file, and the reported value is capped at "100".
-                    int         numFiles = m_CompareFiles.Count;
-                    int         numUpdates = (int)System.Math.Round((decimal)(numFiles/20));
-                    int         nCurrent = 0;
-                    int         progressChange = 5;
-                    if (numUpdates == 0)
-                    {
-                        numUpdates = 1;
-                        progressChange = (numFiles == 0) ? 100 : (int)System.Math.Ceiling(new decimal(100)/numFiles);
-                    }
-                    int         progress = 0;
-                    foreach (CompareFileInfo cfi in m_CompareFiles)
-                    {
-                        // Checked before each file so that StopComparison, set from outside or by
-                        // a difference limit, ends the run. The files already compared still go
-                        // into the report.
-                        if (m_StopComparison)
-                        {
-                            break;
-                        }
-                        nCurrent++;
-                        if ((nCurrent % numUpdates) == 0)
-                        {
-                            progress += progressChange;
-                            changed("progress", (progress > 100) ? "100" : progress.ToString(), true);
-                        }
-                        compareFiles(cfi.File1, cfi.File2);
-                    }
+                    saveReport();
                 }
             }
-            else
+            finally
             {
-                if (!File.Exists(m_Profile.Spreadsheet1))
-                {
-                    filesExist = false;
-                    m_Errors.AppendLine("Spreadsheet '" + m_Profile.Spreadsheet1 + "' does not exist");
-                }
-                if (!File.Exists(m_Profile.Spreadsheet2))
-                {
-                    filesExist = false;
-                    m_Errors.AppendLine("Spreadsheet '" + m_Profile.Spreadsheet2 + "' does not exist");
-                }
-                if (filesExist)
-                    compareFiles(m_Profile.Spreadsheet1, m_Profile.Spreadsheet2);
+                cleanup();
             }
-            if (filesExist)
-            {
-                saveReport();
-            }
-            cleanup();
         }
         /// <summary>
         /// Sets Comparing to true here, and cleanup sets it back to false. Errors gets a new
