@@ -367,7 +367,9 @@ namespace ExcelCompare
                 }
                 catch
                 {
-                    // do nothing.
+                    // A file that cannot be written reaches the caller with its cause; false
+                    // means only that no profile has that name.
+                    throw;
                 }
             }
             return wasFound;
