@@ -70,20 +70,24 @@ namespace ExcelCompare.Tests
         [Fact]
         public void TwoFolderTreesArePairedByNameIntoOneReport()
         {
-            Write(Path.Combine(m_Folder, "one", "x.xls"), "S", Rows(Row("a", 1)));
-            Write(Path.Combine(m_Folder, "two", "x.xls"), "S", Rows(Row("a", 2)));
-            Write(Path.Combine(m_Folder, "one", "sub", "y.xls"), "S", Rows(Row("b")));
-            Write(Path.Combine(m_Folder, "two", "sub", "y.xls"), "S", Rows(Row("c")));
+            string x = "Quarterly figures of each branch.xls";
+            Write(Path.Combine(m_Folder, "one", x), "S", Rows(Row("a", 1)));
+            Write(Path.Combine(m_Folder, "two", x), "S", Rows(Row("a", 2)));
+            Write(Path.Combine(m_Folder, "one", "sub", x), "S", Rows(Row("b")));
+            Write(Path.Combine(m_Folder, "two", "sub", x), "S", Rows(Row("c")));
+            Write(Path.Combine(m_Folder, "one", "sub", "Summary.xls"), "S", Rows(Row("d")));
+            Write(Path.Combine(m_Folder, "two", "sub", "Summary.xls"), "S", Rows(Row("e")));
             Write(Path.Combine(m_Folder, "two", "only.xls"), "S", Rows(Row("c")));
 
             string output = CommandLine.Run("-s1=" + Path.Combine(m_Folder, "one"), "-s2=" + Path.Combine(m_Folder, "two"), "-p=" + m_Folder);
 
             Assert.Contains("Scanning folders", output);
             IWorkbook book = Read(Report(m_Folder));
-            Assert.Equal("Summary: 2 differences found", Lines(book.GetSheetAt(0))[0]);
-            Assert.Equal(3, book.NumberOfSheets);
-            Assert.NotNull(book.GetSheet("x"));
-            Assert.NotNull(book.GetSheet("y"));
+            Assert.Equal("Summary: 3 differences found", Lines(book.GetSheetAt(0))[0]);
+            Assert.Equal(4, book.NumberOfSheets);
+            Assert.NotNull(book.GetSheet("Quarterly figures of each branc"));
+            Assert.NotNull(book.GetSheet("Quarterly figures of each b (2)"));
+            Assert.NotNull(book.GetSheet("Summary (2)"));
         }
 
         [Fact]

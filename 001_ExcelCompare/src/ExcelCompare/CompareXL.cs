@@ -1280,10 +1280,21 @@ namespace ExcelCompare
                 m_Errors.AppendLine(String.Format("File not found: {0}", file2));
             return (oWB1 != null && oWB2 != null);
         }
+        /// <summary>
+        /// A sheet name holds at most 31 characters and differs from the report's other sheets,
+        /// the Summary sheet that saveReport adds among them, so a long workbook name is cut and
+        /// a name already taken, by a workbook of the same name in another subfolder, is numbered.
+        /// </summary>
         private void startReportSheet(string sheetName)
         {
+            string              name = (sheetName.Length > 31) ? sheetName.Substring(0, 31) : sheetName;
+            for (int n = 2; oReportWB.Worksheets[name] != null || String.Compare(name, "Summary", true) == 0; n++)
+            {
+                string          number = " (" + n + ")";
+                name = sheetName.Substring(0, System.Math.Min(sheetName.Length, 31 - number.Length)) + number;
+            }
             oReportSheet = oReportWB.Worksheets.Add();
-            oReportSheet.Name = sheetName;
+            oReportSheet.Name = name;
             m_CurrentReportRow = 0;
         }
         private void addHeading(string file1, string file2)
