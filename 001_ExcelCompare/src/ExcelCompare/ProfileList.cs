@@ -345,7 +345,8 @@ namespace ExcelCompare
         /// </summary>
         /// <param name="name">Name of profile to export.</param>
         /// <param name="fileName">Path of file to export profile to.</param>
-        /// <returns>true if profile name found else false.</returns>
+        /// <returns>true if profile name found else false; a file that cannot be written throws
+        /// with its cause.</returns>
         public bool ExportProfile(string name, string fileName)
         {
             Profile dummy = new Profile(name);
@@ -354,23 +355,14 @@ namespace ExcelCompare
             if (i >= 0)
             {
                 dummy = m_Profiles[i];
-                try
+                using (Stream writer = File.Create(fileName))
                 {
-                    using (Stream writer = File.Create(fileName))
-                    {
-                        // Exports a single Profile, not the list, which is the format ImportProfile
-                        // reads.
-                        XmlSerializer ser = new XmlSerializer(typeof(Profile));
-                        ser.Serialize(writer, dummy);
-                    }
-                    wasFound = true;
+                    // Exports a single Profile, not the list, which is the format ImportProfile
+                    // reads.
+                    XmlSerializer ser = new XmlSerializer(typeof(Profile));
+                    ser.Serialize(writer, dummy);
                 }
-                catch
-                {
-                    // A file that cannot be written reaches the caller with its cause; false
-                    // means only that no profile has that name.
-                    throw;
-                }
+                wasFound = true;
             }
             return wasFound;
         }
