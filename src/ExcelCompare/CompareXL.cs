@@ -665,7 +665,7 @@ namespace ExcelCompare
             for (int i = 0; i < oReportWB.Sheets.Count; i++)
             {
                 oReportSheet = (IWorksheet)oReportWB.Sheets[i];
-                m_SheetsToRemove[i] = ((ISheet)oReportSheet).Name;
+                m_SheetsToRemove[i] = oReportSheet.Name;
             }
             WBs                        = new List<WB>();
             m_FilteredRanges1     = new RangeFilters();
@@ -1678,7 +1678,7 @@ namespace ExcelCompare
         private void addNumSheetDifferences()
         {
             oReportRange = oReportSheet.Range[m_StartCompareSheetRow, 0, m_StartCompareSheetRow, 0];
-            oReportRange.Value = ((string)oReportRange.Value).ToString() + String.Format(" ({0})  ", m_NumSheetDifferences);
+            oReportRange.Value = (string)oReportRange.Value + String.Format(" ({0})  ", m_NumSheetDifferences);
             if (m_NumSheetDifferences > 0)
             {
                 oReportRange.Font.Color = Color.Red;

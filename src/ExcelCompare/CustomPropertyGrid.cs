@@ -55,8 +55,7 @@ namespace ExcelCompare
         protected override PropertyTab CreatePropertyTab(Type tabType)
         {
             // Ignores tabType, so every tab asked for is a category-filtering tab.
-            PropertyTab customTab = new CustomPropertyTab();
-            return customTab;
+            return new CustomPropertyTab();
         }
 
     }

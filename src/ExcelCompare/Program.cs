@@ -169,7 +169,7 @@ namespace ExcelCompare
 
       foreach (String arg in args)
       {
-        if (pargsArg(arg, out isOption, out option, out value))
+        if (parseArg(arg, out isOption, out option, out value))
         {
           if (isOption)
           {
@@ -239,9 +239,9 @@ namespace ExcelCompare
     }
 
     #endregion
-    #region pargsArg
+    #region parseArg
 
-    static private Boolean pargsArg(String arg, out Boolean isOption, out String option, out String value)
+    static private Boolean parseArg(String arg, out Boolean isOption, out String option, out String value)
     {
       Boolean valid = true;
       isOption = false;
