@@ -9,8 +9,8 @@ using static ExcelCompare.Tests.Books;
 namespace ExcelCompare.Tests
 {
     /// <summary>
-    /// The command line's jobs: the licence check at the start, then, behind it, two spreadsheets,
-    /// two folder trees, saved and imported profiles, and the options.
+    /// What the command line does: the licence check at the start, then, behind it, two
+    /// spreadsheets, two folder trees, saved and imported profiles, and the options.
     /// </summary>
     public class CommandLineTests
     {
